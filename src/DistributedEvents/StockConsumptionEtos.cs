@@ -1,0 +1,40 @@
+/*
+ * Distributed events that StockConsumptionService publishes when stock of a unit of service is
+ * consumed or that consumption is reversed, with the cost per consumable for the general ledger.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace Melteria.Inventory.DistributedEvents;
+
+public class StockConsumedEto
+{
+    public Guid? TenantId { get; set; }
+    public Guid OrderServiceId { get; set; }
+    public Guid OrderId { get; set; }
+    public Guid BranchId { get; set; }
+    public decimal CogsAmount { get; set; }
+    public List<InventoryGlLineEto> Lines { get; set; } = new();
+    public string ReferenceId { get; set; } = string.Empty;
+    public DateTime ConsumptionDate { get; set; }
+}
+
+public class StockConsumptionReversedEto
+{
+    public Guid? TenantId { get; set; }
+    public Guid? OrderServiceId { get; set; }
+    public Guid OrderId { get; set; }
+    public Guid BranchId { get; set; }
+    public decimal CogsAmount { get; set; }
+    public List<InventoryGlLineEto> Lines { get; set; } = new();
+    public string ReferenceId { get; set; } = string.Empty;
+    public string? OriginalReferenceId { get; set; }
+    public DateTime ReversalDate { get; set; }
+}
+
+public class InventoryGlLineEto
+{
+    public Guid ConsumableId { get; set; }
+    public Guid? CategoryId { get; set; }
+    public decimal Amount { get; set; }
+}

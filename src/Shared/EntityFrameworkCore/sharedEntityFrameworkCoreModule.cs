@@ -1,0 +1,18 @@
+/*
+ * The larger program's shared EF Core module, in its plainest working form: it loads ABP's
+ * PostgreSQL EF Core module and makes every ABP db context use Npgsql.
+ */
+using Volo.Abp.EntityFrameworkCore;
+using Volo.Abp.EntityFrameworkCore.PostgreSql;
+using Volo.Abp.Modularity;
+
+namespace Melteria.Shared.EntityFrameworkCore;
+
+[DependsOn(typeof(AbpEntityFrameworkCorePostgreSqlModule))]
+public class sharedEntityFrameworkCoreModule : AbpModule
+{
+    public override void ConfigureServices(ServiceConfigurationContext context)
+    {
+        Configure<AbpDbContextOptions>(options => options.UseNpgsql());
+    }
+}
