@@ -5,6 +5,9 @@
 using System.Collections.Concurrent;
 using Melteria.Inventory.DistributedEvents;
 using Melteria.Inventory.Example;
+using Melteria.Inventory.ServiceBoms;
+using Melteria.Inventory.StockLots;
+using Melteria.Inventory.StockMovements;
 using Volo.Abp;
 using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities;
@@ -24,6 +27,30 @@ public static class TestHost
         new(() => InventoryExampleModule.StartAsync<InventoryTestModule>());
 
     public static async Task<IServiceProvider> ServicesAsync() => (await App.Value).ServiceProvider;
+
+    public static StockLotEntity Lot(Guid branchId, Guid consumableId, int expiresInDays, decimal onHand, decimal unitCost) =>
+        new(Guid.NewGuid())
+        {
+            BranchId = branchId, ConsumableId = consumableId, ExpiryDate = DateTime.Today.AddDays(expiresInDays),
+            OnHandQuantity = onHand, UnitCost = unitCost
+        };
+
+    public static ServiceBomEntity Bom(Guid serviceId, Guid? branchId, params (Guid ConsumableId, decimal Quantity)[] lines) =>
+        new(Guid.NewGuid())
+        {
+            ServiceId = serviceId, BranchId = branchId,
+            Lines = lines.Select(l => new BomLine { ConsumableId = l.ConsumableId, Quantity = l.Quantity }).ToList()
+        };
+
+    public static Task<List<StockMovementEntity>> MovementsAsync(IServiceProvider services, Guid orderServiceId) =>
+        InventoryExampleModule.ListAsync<StockMovementEntity>(services, m => m.OrderServiceId == orderServiceId);
+
+    public static async Task<decimal[]> OnHandAsync(IServiceProvider services, params StockLotEntity[] lots)
+    {
+        var ids = lots.Select(l => l.Id).ToList();
+        var stored = await InventoryExampleModule.ListAsync<StockLotEntity>(services, l => ids.Contains(l.Id));
+        return lots.Select(l => stored.Single(x => x.Id == l.Id).OnHandQuantity).ToArray();
+    }
 
     public static async Task<T> ReloadAsync<T>(IServiceProvider services, T entity)
         where T : class, IEntity<Guid>
