@@ -1,107 +1,85 @@
 /*
  * Runs every job of the inventory module as the host program would, against the PostgreSQL
- * database named by ConnectionStrings__Inventory, and prints what comes back.
+ * database named by ConnectionStrings__Inventory. After each step it prints what came back, the
+ * events its handler received, and the movements and lots that the step added or changed.
  */
 using Melteria.Inventory.ConsumableCategories;
 using Melteria.Inventory.Consumables;
 using Melteria.Inventory.Consumption;
+using Melteria.Inventory.DistributedEvents;
 using Melteria.Inventory.Example;
 using Melteria.Inventory.OpeningStock;
 using Melteria.Inventory.ServiceBoms;
 using Melteria.Inventory.StockLots;
 using Melteria.Inventory.StockMovements;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp.DependencyInjection;
+using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Uow;
 
-using var app = await InventoryExampleModule.StartAsync<InventoryExampleModule>();
+using var app = await InventoryExampleModule.StartAsync();
 var services = app.ServiceProvider;
 var consumption = services.GetRequiredService<IStockConsumptionService>();
 Guid branch = Guid.NewGuid(), otherBranch = Guid.NewGuid(), service = Guid.NewGuid(), order = Guid.NewGuid();
 Guid unit1 = Guid.NewGuid(), unit2 = Guid.NewGuid(), unit3 = Guid.NewGuid();
-
+var units = new Dictionary<Guid, string> { [unit1] = "U1", [unit2] = "U2", [unit3] = "U3" };
 var category = new ConsumableCategoryEntity(Guid.NewGuid()) { Code = "DRS", Name = "Dressings" };
-var gauze = new ConsumableEntity(Guid.NewGuid())
+var gauze = new ConsumableEntity(Guid.NewGuid()) { Sku = "GAUZE", Name = "Gauze", CategoryId = category.Id, UoM = "box", DispensingUnit = "piece" };
+var saline = new ConsumableEntity(Guid.NewGuid()) { Sku = "SALINE", Name = "Saline", UoM = "case", DispensingUnit = "bottle" };
+StockLotEntity Lot(Guid lotBranch, ConsumableEntity c, string number, int days, decimal qty, decimal cost) => new(Guid.NewGuid())
 {
-    Sku = "GAUZE", Name = "Gauze", Category = "Dressings", CategoryId = category.Id,
-    UoM = "box", DispensingUnit = "piece", UnitsPerPurchaseUnit = 100
+    BranchId = lotBranch, ConsumableId = c.Id, LotNumber = number, ExpiryDate = DateTime.Today.AddDays(days), OnHandQuantity = qty, UnitCost = cost
 };
-var saline = new ConsumableEntity(Guid.NewGuid())
+ServiceBomEntity Bom(Guid? bomBranch, params (ConsumableEntity C, decimal Qty)[] lines) => new(Guid.NewGuid())
 {
-    Sku = "SALINE", Name = "Saline", UoM = "case", DispensingUnit = "bottle", UnitsPerPurchaseUnit = 12
+    ServiceId = service, BranchId = bomBranch, Lines = lines.Select(l => new BomLine { ConsumableId = l.C.Id, Quantity = l.Qty }).ToList()
 };
-var names = new Dictionary<Guid, string>
-{
-    [gauze.Id] = "Gauze", [saline.Id] = "Saline", [unit1] = "unit 1", [unit2] = "unit 2", [unit3] = "unit 3"
-};
-StockLotEntity Lot(ConsumableEntity c, string number, int days, decimal qty, decimal cost) =>
-    new(Guid.NewGuid())
-    {
-        BranchId = branch, ConsumableId = c.Id, LotNumber = number,
-        ExpiryDate = DateTime.Today.AddDays(days), OnHandQuantity = qty, UnitCost = cost
-    };
-ServiceBomEntity Bom(Guid? bomBranch, params BomLine[] lines) =>
-    new(Guid.NewGuid()) { ServiceId = service, BranchId = bomBranch, Lines = lines.ToList() };
-await InventoryExampleModule.InsertAsync(services, category, gauze, saline,
-    Lot(gauze, "G-LATE", 90, 10, 4m), Lot(gauze, "G-EARLY", 30, 5, 2m), Lot(saline, "S-1", 60, 3, 1.5m),
-    Bom(branch, new BomLine { ConsumableId = gauze.Id, Quantity = 7 }, new BomLine { ConsumableId = saline.Id, Quantity = 1 }),
-    Bom(null, new BomLine { ConsumableId = gauze.Id, Quantity = 2 }));
+await InventoryExampleModule.InsertAsync(services, category, gauze, saline, Lot(branch, gauze, "G-LATE", 90, 5, 4m),
+    Lot(branch, gauze, "G-EARLY", 30, 5, 2m), Lot(branch, saline, "S-1", 60, 3, 1.5m), Lot(otherBranch, gauze, "G-OTHER", 30, 1, 3m),
+    Bom(branch, (gauze, 8), (saline, 1)), Bom(null, (gauze, 2)));
 
-async Task PrintAsync()
+var shown = new Dictionary<Guid, string>();
+async Task StepAsync(string step, params Func<Task>[] calls)
 {
+    Console.WriteLine($"-- {step}");
+    foreach (var call in calls)
+    {
+        await call();
+    }
     var movements = await InventoryExampleModule.ListAsync<StockMovementEntity>(services, m => m.OrderId == order);
-    foreach (var m in movements.OrderBy(m => names[m.OrderServiceId!.Value]).ThenBy(m => m.Type).ThenBy(m => names[m.ConsumableId]))
+    var lots = await InventoryExampleModule.ListAsync<StockLotEntity>(services, l => l.BranchId == branch || l.BranchId == otherBranch);
+    var rows = lots.Select(l => (l.Id, Line: $"lot {l.LotNumber} {l.OnHandQuantity:0.##}")).Concat(movements.Select(m => (m.Id,
+        Line: $"{units[m.OrderServiceId!.Value]} {m.Type} {(m.ConsumableId == gauze.Id ? "Gauze" : "Saline")} {m.Qty:0.##} @{m.UnitCost:0.##} " +
+              $"lot {lots.FirstOrDefault(l => l.Id == m.LotId)?.LotNumber ?? "-"} {(m.IsAutoDecrement ? "auto" : "manual")} {m.Status}")));
+    foreach (var (id, line) in rows.Where(r => shown.GetValueOrDefault(r.Id) != r.Line).OrderBy(r => r.Line))
     {
-        Console.WriteLine($"  {names[m.OrderServiceId!.Value]} {m.Type} {names[m.ConsumableId]} qty {m.Qty} lot {(m.LotId is null ? "none" : m.LotId.Value.ToString("N")[..8])} " +
-                          $"cost {m.UnitCost} value {m.CostValue} auto {m.IsAutoDecrement} {m.Status} ({m.Reason})");
-    }
-    var lots = await InventoryExampleModule.ListAsync<StockLotEntity>(services, l => l.BranchId == branch);
-    foreach (var l in lots.OrderBy(l => l.LotNumber))
-    {
-        Console.WriteLine($"  lot {l.LotNumber} ({l.Id.ToString("N")[..8]}) on hand {l.OnHandQuantity}");
+        Console.WriteLine($"  {line}");
+        shown[id] = line;
     }
 }
-
-Console.WriteLine("-- seeded; branch BOM gauze 7 + saline 1, no-branch BOM gauze 2");
-await PrintAsync();
-Console.WriteLine("-- DecrementAsync twice for unit 1: one set of movements");
-await consumption.DecrementAsync(unit1, order, service, branch);
-await consumption.DecrementAsync(unit1, order, service, branch);
-await PrintAsync();
-
-StockIssueLine[] issue = { new(gauze.Id, 1), new(gauze.Id, 1), new(saline.Id, 1) };
-var attempts = new (string Label, StockIssueLine[] Lines, bool Allowed)[]
+Func<Task> Issue(bool allowed, params (ConsumableEntity C, decimal Qty)[] lines) => async () =>
 {
-    ("gauze 1 + gauze 1 + saline 1", issue, true), ("the same, blocked", issue, false), ("gauze 50", new StockIssueLine[] { new(gauze.Id, 50) }, true)
+    var result = await consumption.IssueForOrderServiceAsync(unit2, order, branch,
+        lines.Select(l => new StockIssueLine(l.C.Id, l.Qty)).ToList(), () => Task.FromResult(allowed));
+    Console.WriteLine($"  {result.Outcome}{string.Concat(result.Shortfalls.Select(s => $", short {s.Requested:0.##}, has {s.Available:0.##}"))}");
 };
-foreach (var (label, lines, allowed) in attempts)
+Func<Task> ReverseManual(Guid unit, Guid consumableId) => async () =>
 {
-    Console.WriteLine($"-- IssueForOrderServiceAsync for unit 2: {label}");
-    var result = await consumption.IssueForOrderServiceAsync(unit2, order, branch, lines, () => Task.FromResult(allowed));
-    Console.WriteLine($"  {result.Outcome}");
-    foreach (var s in result.Shortfalls)
-    {
-        Console.WriteLine($"  shortfall {names[s.ConsumableId]}: requested {s.Requested}, available {s.Available}");
-    }
-}
-Console.WriteLine("-- after the manual issue for unit 2");
-await PrintAsync();
+    var movement = (await InventoryExampleModule.ListAsync<StockMovementEntity>(services, m => m.OrderServiceId == unit)).First(m => m.ConsumableId == consumableId);
+    Console.WriteLine($"  {await consumption.ReverseManualMovementAsync(unit, movement.Id)}");
+};
+Func<Task> Decrement(Guid unit, Guid atBranch) => () => consumption.DecrementAsync(unit, order, service, atBranch);
 
-var manual = (await InventoryExampleModule.ListAsync<StockMovementEntity>(services, m => m.OrderServiceId == unit2 && m.ConsumableId == saline.Id)).Single();
-Console.WriteLine("-- ReverseManualMovementAsync for unit 2's saline movement, then for it again");
-Console.WriteLine($"  {await consumption.ReverseManualMovementAsync(unit2, manual.Id)}");
-Console.WriteLine($"  {await consumption.ReverseManualMovementAsync(unit2, manual.Id)}");
-Console.WriteLine("-- ReverseByOrderServiceAsync(unit 1)");
-await consumption.ReverseByOrderServiceAsync(unit1);
-await PrintAsync();
-
-Console.WriteLine("-- DecrementAsync unit 1 again, and unit 3 at a branch with no BOM and no lots");
-await consumption.DecrementAsync(unit1, order, service, branch);
-await consumption.DecrementAsync(unit3, order, service, otherBranch);
-await PrintAsync();
-
-Console.WriteLine("-- ReverseByOrderAsync(order)");
-await consumption.ReverseByOrderAsync(order);
-await PrintAsync();
+await StepAsync("seeded: branch BOM Gauze 8 + Saline 1, no-branch BOM Gauze 2");
+await StepAsync("DecrementAsync twice for U1", Decrement(unit1, branch), Decrement(unit1, branch));
+await StepAsync("IssueForOrderServiceAsync for U2: Gauze 1 + Gauze 1 + Saline 1, the same blocked, Gauze 50 + Saline 1",
+    Issue(true, (gauze, 1), (gauze, 1), (saline, 1)), Issue(false, (gauze, 1), (gauze, 1), (saline, 1)), Issue(true, (gauze, 50), (saline, 1)));
+await StepAsync("ReverseManualMovementAsync: U2's Saline, the same again, an auto movement of U1",
+    ReverseManual(unit2, saline.Id), ReverseManual(unit2, saline.Id), ReverseManual(unit1, saline.Id));
+await StepAsync("ReverseByOrderServiceAsync twice for U1",
+    () => consumption.ReverseByOrderServiceAsync(unit1), () => consumption.ReverseByOrderServiceAsync(unit1));
+await StepAsync("DecrementAsync for U1 again, and for U3 at a branch with no BOM of its own", Decrement(unit1, branch), Decrement(unit3, otherBranch));
+await StepAsync("ReverseByOrderAsync", () => consumption.ReverseByOrderAsync(order));
 
 var branchLock = services.GetRequiredService<IOpeningStockBranchLock>();
 var uowManager = services.GetRequiredService<IUnitOfWorkManager>();
@@ -109,7 +87,7 @@ using (var uow = uowManager.Begin(new AbpUnitOfWorkOptions(isTransactional: true
 {
     await branchLock.LockBranchAsync(branch);
     await branchLock.LockKeyAsync($"opening-stock-{branch:N}");
-    Console.WriteLine("-- LockBranchAsync and LockKeyAsync in a transactional unit of work: locked");
+    Console.WriteLine("-- LockBranchAsync and LockKeyAsync in a transaction: locked");
     await uow.CompleteAsync();
 }
 using (uowManager.Begin(new AbpUnitOfWorkOptions(isTransactional: false), requiresNew: true))
@@ -118,9 +96,26 @@ using (uowManager.Begin(new AbpUnitOfWorkOptions(isTransactional: false), requir
     {
         await branchLock.LockBranchAsync(branch);
     }
-    catch (InvalidOperationException ex)
+    catch (InvalidOperationException)
     {
-        Console.WriteLine($"-- LockBranchAsync without a transaction: {ex.GetType().Name}: {ex.Message}");
+        Console.WriteLine("-- LockBranchAsync without a transaction: InvalidOperationException");
     }
 }
 await app.ShutdownAsync();
+
+// The host's distributed event handler: prints each consumption and reversal event with its amount
+// and each line's amount, marked when the line has a category.
+public class StockEventPrinter :
+    IDistributedEventHandler<StockConsumedEto>, IDistributedEventHandler<StockConsumptionReversedEto>, ITransientDependency
+{
+    public Task HandleEventAsync(StockConsumedEto e) => Print("consumed", e.CogsAmount, e.Lines);
+
+    public Task HandleEventAsync(StockConsumptionReversedEto e) => Print(e.OrderServiceId is null ? "order reversed" : "reversed", e.CogsAmount, e.Lines);
+
+    private static Task Print(string name, decimal amount, List<InventoryGlLineEto> lines)
+    {
+        var amounts = lines.Select(l => $"{l.Amount:0.##}{(l.CategoryId is null ? "" : " in category")}");
+        Console.WriteLine($"  event {name} {amount:0.##}: {string.Join(", ", amounts)}");
+        return Task.CompletedTask;
+    }
+}
