@@ -1,20 +1,26 @@
 /*
- * Runs every job of the inventory module as the host program would, against the PostgreSQL
- * database named by ConnectionStrings__Inventory. After each step it prints what came back, the
- * events its handler received, and the movements and lots that the step added or changed.
+ * Plays the host program: starts the inventory module on Autofac, creates the schema, and runs
+ * every job. After each step it prints what came back, the events received, and the movements and
+ * lots the step added or changed.
  */
 using Melteria.Inventory.ConsumableCategories;
 using Melteria.Inventory.Consumables;
 using Melteria.Inventory.Consumption;
 using Melteria.Inventory.DistributedEvents;
-using Melteria.Inventory.Example;
 using Melteria.Inventory.OpeningStock;
 using Melteria.Inventory.ServiceBoms;
 using Melteria.Inventory.StockLots;
 using Melteria.Inventory.StockMovements;
+using System.Linq.Expressions;
+using Melteria.Inventory.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
+using Volo.Abp;
+using Volo.Abp.Autofac;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.EventBus.Distributed;
+using Volo.Abp.Modularity;
 using Volo.Abp.Uow;
 
 using var app = await InventoryExampleModule.StartAsync();
@@ -24,8 +30,8 @@ Guid branch = Guid.NewGuid(), otherBranch = Guid.NewGuid(), service = Guid.NewGu
 Guid unit1 = Guid.NewGuid(), unit2 = Guid.NewGuid(), unit3 = Guid.NewGuid();
 var units = new Dictionary<Guid, string> { [unit1] = "U1", [unit2] = "U2", [unit3] = "U3" };
 var category = new ConsumableCategoryEntity(Guid.NewGuid()) { Code = "DRS", Name = "Dressings" };
-var gauze = new ConsumableEntity(Guid.NewGuid()) { Sku = "GAUZE", Name = "Gauze", CategoryId = category.Id, UoM = "box", DispensingUnit = "piece" };
-var saline = new ConsumableEntity(Guid.NewGuid()) { Sku = "SALINE", Name = "Saline", UoM = "case", DispensingUnit = "bottle" };
+var gauze = new ConsumableEntity(Guid.NewGuid()) { Sku = "G", Name = "Gauze", CategoryId = category.Id, UoM = "box" };
+var saline = new ConsumableEntity(Guid.NewGuid()) { Sku = "S", Name = "Saline", UoM = "case" };
 StockLotEntity Lot(Guid lotBranch, ConsumableEntity c, string number, int days, decimal qty, decimal cost) => new(Guid.NewGuid())
 {
     BranchId = lotBranch, ConsumableId = c.Id, LotNumber = number, ExpiryDate = DateTime.Today.AddDays(days), OnHandQuantity = qty, UnitCost = cost
@@ -69,42 +75,69 @@ Func<Task> ReverseManual(Guid unit, Guid consumableId) => async () =>
     Console.WriteLine($"  {await consumption.ReverseManualMovementAsync(unit, movement.Id)}");
 };
 Func<Task> Decrement(Guid unit, Guid atBranch) => () => consumption.DecrementAsync(unit, order, service, atBranch);
-
-await StepAsync("seeded: branch BOM Gauze 8 + Saline 1, no-branch BOM Gauze 2");
-await StepAsync("DecrementAsync twice for U1", Decrement(unit1, branch), Decrement(unit1, branch));
-await StepAsync("IssueForOrderServiceAsync for U2: Gauze 1 + Gauze 1 + Saline 1, the same blocked, Gauze 50 + Saline 1",
-    Issue(true, (gauze, 1), (gauze, 1), (saline, 1)), Issue(false, (gauze, 1), (gauze, 1), (saline, 1)), Issue(true, (gauze, 50), (saline, 1)));
-await StepAsync("ReverseManualMovementAsync: U2's Saline, the same again, an auto movement of U1",
-    ReverseManual(unit2, saline.Id), ReverseManual(unit2, saline.Id), ReverseManual(unit1, saline.Id));
-await StepAsync("ReverseByOrderServiceAsync twice for U1",
-    () => consumption.ReverseByOrderServiceAsync(unit1), () => consumption.ReverseByOrderServiceAsync(unit1));
-await StepAsync("DecrementAsync for U1 again, and for U3 at a branch with no BOM of its own", Decrement(unit1, branch), Decrement(unit3, otherBranch));
-await StepAsync("ReverseByOrderAsync", () => consumption.ReverseByOrderAsync(order));
-
 var branchLock = services.GetRequiredService<IOpeningStockBranchLock>();
-var uowManager = services.GetRequiredService<IUnitOfWorkManager>();
-using (var uow = uowManager.Begin(new AbpUnitOfWorkOptions(isTransactional: true), requiresNew: true))
+Func<Task> Lock(bool transactional) => async () =>
 {
-    await branchLock.LockBranchAsync(branch);
-    await branchLock.LockKeyAsync($"opening-stock-{branch:N}");
-    Console.WriteLine("-- LockBranchAsync and LockKeyAsync in a transaction: locked");
-    await uow.CompleteAsync();
-}
-using (uowManager.Begin(new AbpUnitOfWorkOptions(isTransactional: false), requiresNew: true))
-{
+    using var uow = services.GetRequiredService<IUnitOfWorkManager>().Begin(new AbpUnitOfWorkOptions(transactional), requiresNew: true);
     try
     {
         await branchLock.LockBranchAsync(branch);
+        await branchLock.LockKeyAsync($"opening-stock-{branch:N}");
+        Console.WriteLine("  locked");
     }
-    catch (InvalidOperationException)
+    catch (InvalidOperationException e)
     {
-        Console.WriteLine("-- LockBranchAsync without a transaction: InvalidOperationException");
+        Console.WriteLine($"  {e.GetType().Name}");
     }
-}
+    await uow.CompleteAsync();
+};
+
+await StepAsync("DecrementAsync twice for U1", Decrement(unit1, branch), Decrement(unit1, branch));
+await StepAsync("IssueForOrderServiceAsync for U2: Gauze 1 + 1, Saline 1; the same blocked; Gauze 50, Saline 1",
+    Issue(true, (gauze, 1), (gauze, 1), (saline, 1)), Issue(false, (gauze, 1), (gauze, 1), (saline, 1)), Issue(true, (gauze, 50), (saline, 1)));
+await StepAsync("ReverseManualMovementAsync: U2's Saline twice, then an auto movement of U1",
+    ReverseManual(unit2, saline.Id), ReverseManual(unit2, saline.Id), ReverseManual(unit1, saline.Id));
+await StepAsync("ReverseByOrderServiceAsync twice for U1",
+    () => consumption.ReverseByOrderServiceAsync(unit1), () => consumption.ReverseByOrderServiceAsync(unit1));
+await StepAsync("DecrementAsync for U1 again, and for U3 at a branch with no BOM", Decrement(unit1, branch), Decrement(unit3, otherBranch));
+await StepAsync("ReverseByOrderAsync", () => consumption.ReverseByOrderAsync(order));
+await StepAsync("LockBranchAsync and LockKeyAsync in a transaction, then without one", Lock(true), Lock(false));
+
 await app.ShutdownAsync();
 
-// The host's distributed event handler: prints each consumption and reversal event with its amount
-// and each line's amount, marked when the line has a category.
+// The host module; its helpers write or read rows in a unit of work of their own.
+[DependsOn(typeof(InventoryEntityFrameworkCoreModule), typeof(AbpAutofacModule))]
+public class InventoryExampleModule : AbpModule
+{
+    public static async Task<IAbpApplicationWithInternalServiceProvider> StartAsync()
+    {
+        Environment.SetEnvironmentVariable("Abp__Telemetry__IsEnabled", "false");
+        var app = await AbpApplicationFactory.CreateAsync<InventoryExampleModule>(options => options.UseAutofac());
+        await app.InitializeAsync();
+        await InUnitOfWorkAsync(app.ServiceProvider, db => db.Database.EnsureCreatedAsync());
+        return app;
+    }
+
+    public static Task InsertAsync(IServiceProvider services, params object[] rows) =>
+        InUnitOfWorkAsync(services, db => db.AddRangeAsync(rows));
+
+    public static async Task<List<T>> ListAsync<T>(IServiceProvider services, Expression<Func<T, bool>> filter)
+        where T : class
+    {
+        var rows = new List<T>();
+        await InUnitOfWorkAsync(services, async db => rows = await db.Set<T>().AsNoTracking().Where(filter).ToListAsync());
+        return rows;
+    }
+
+    public static async Task InUnitOfWorkAsync(IServiceProvider services, Func<InventoryDbContext, Task> action)
+    {
+        using var uow = services.GetRequiredService<IUnitOfWorkManager>().Begin(requiresNew: true);
+        await action(await services.GetRequiredService<IDbContextProvider<InventoryDbContext>>().GetDbContextAsync());
+        await uow.CompleteAsync();
+    }
+}
+
+// The host's distributed event handler: prints each event's amount and its lines' amounts.
 public class StockEventPrinter :
     IDistributedEventHandler<StockConsumedEto>, IDistributedEventHandler<StockConsumptionReversedEto>, ITransientDependency
 {

@@ -1,5 +1,5 @@
 /*
- * Table prefix and schema that every inventory entity configuration maps its tables with.
+ * Table prefix and schema of the inventory's tables.
  */
 namespace Melteria.Inventory;
 

@@ -1,6 +1,5 @@
 /*
- * Domain module of the inventory: the entities, the consumption service and the opening stock
- * lock, registered by ABP's conventions, on top of ABP's DDD domain module.
+ * Domain module of the inventory, on top of ABP's DDD domain module.
  */
 using Volo.Abp.Domain;
 using Volo.Abp.Modularity;

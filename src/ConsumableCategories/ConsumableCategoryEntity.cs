@@ -1,5 +1,5 @@
 /*
- * A tenant's category of consumables, named by a code and a name.
+ * A tenant's category of consumables.
  */
 using System;
 using Volo.Abp.Domain.Entities;

@@ -1,5 +1,5 @@
 /*
- * A consumable item of stock, with its units and the category its cost is booked under.
+ * A consumable item of stock.
  */
 using System;
 using Volo.Abp.Domain.Entities;

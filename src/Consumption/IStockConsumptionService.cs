@@ -1,6 +1,5 @@
 /*
- * Turns a performed unit of service into stock consumption, issues stock for one by hand, and
- * reverses either, with the result types of a manual issue.
+ * Turns a performed unit of service into stock consumption, issues stock by hand, and reverses.
  */
 using System;
 using System.Collections.Generic;
@@ -19,11 +18,7 @@ public interface IStockConsumptionService
     Task ReverseByOrderAsync(Guid orderId);
 
     Task<StockIssueResult> IssueForOrderServiceAsync(
-        Guid orderServiceId,
-        Guid orderId,
-        Guid branchId,
-        IReadOnlyList<StockIssueLine> lines,
-        Func<Task<bool>> canIssue);
+        Guid orderServiceId, Guid orderId, Guid branchId, IReadOnlyList<StockIssueLine> lines, Func<Task<bool>> canIssue);
 }
 
 public record StockIssueLine(Guid ConsumableId, decimal Qty);

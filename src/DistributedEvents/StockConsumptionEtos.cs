@@ -1,6 +1,5 @@
 /*
- * Distributed events that StockConsumptionService publishes when stock of a unit of service is
- * consumed or that consumption is reversed, with the cost per consumable for the general ledger.
+ * Events of stock consumed or its consumption reversed, with the cost per consumable.
  */
 using System;
 using System.Collections.Generic;

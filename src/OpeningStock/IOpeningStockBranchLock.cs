@@ -1,5 +1,5 @@
 /*
- * Serializes transactions on one branch, or on any text key, until the holder's transaction ends.
+ * Serializes transactions on one branch or key.
  */
 using System;
 using System.Threading.Tasks;

@@ -1,5 +1,5 @@
 /*
- * A purchase order from a supplier for one branch, with its lines, attached files and approvals.
+ * A purchase order from a supplier, with its lines, files and approvals.
  */
 using System;
 using System.Collections.Generic;

@@ -1,5 +1,5 @@
 /*
- * The bill of materials a service consumes, for one branch or, with no branch, for every branch.
+ * The bill of materials of a service, for one branch or, with none, for every branch.
  */
 using System;
 using System.Collections.Generic;

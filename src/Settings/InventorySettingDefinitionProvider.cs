@@ -1,6 +1,5 @@
 /*
- * Defines the costing method setting that StockConsumptionService reads. It has no default: null
- * costs each movement at its lot's cost, and "WeightedAverage" at the average of the lots on hand.
+ * The costing method setting. No default: null costs each movement at its lot's cost.
  */
 using Volo.Abp.Settings;
 

@@ -1,6 +1,5 @@
 /*
- * A lot of one consumable at one branch, with its expiry date, the quantity on hand and its unit
- * cost.
+ * A lot of one consumable at one branch.
  */
 using System;
 using Volo.Abp.Domain.Entities;

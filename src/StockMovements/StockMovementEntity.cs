@@ -1,6 +1,5 @@
 /*
- * A movement of stock in or out of a branch, from a lot or, for a shortfall, from none. A reversed
- * movement leaves the Active status and records the movement that reversed it.
+ * A movement of stock in or out of a branch, from a lot or, for a shortfall, from none.
  */
 using System;
 using Melteria.Inventory.Args.StockMovements;

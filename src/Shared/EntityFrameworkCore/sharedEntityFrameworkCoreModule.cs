@@ -1,6 +1,5 @@
 /*
- * The larger program's shared EF Core module, in its plainest working form: it loads ABP's
- * PostgreSQL EF Core module and makes every ABP db context use Npgsql.
+ * The larger program's shared EF Core module, in its plainest form: every db context uses Npgsql.
  */
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.EntityFrameworkCore.PostgreSql;

@@ -1,12 +1,11 @@
 /*
- * Jobs 6 and 7: the module starts on PostgreSQL, creates its schema, and stores every set with its
- * owned rows; the filtered unique indexes refuse a second open load or live supplier code; the
- * opening stock lock needs a transaction and holds a second one on the same branch.
+ * The seven jobs: jobs 1 to 6 as the example host runs them, each test reading the step of the
+ * example's output that its job prints; then the schema, its filtered unique indexes, and the
+ * opening stock lock holding a second transaction on the same branch.
  */
 using System.Text;
 using Melteria.Inventory.BranchConsumables;
 using Melteria.Inventory.BranchStock;
-using Melteria.Inventory.Example;
 using Melteria.Inventory.OpeningStock;
 using Melteria.Inventory.PurchaseOrders;
 using Melteria.Inventory.StockCounts;
@@ -19,13 +18,66 @@ using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Uow;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Melteria.Inventory.Tests;
 
-// The example's steps store categories, consumables, lots, BOMs and movements.
-public class ModuleTests
+public class JobTests
 {
+    private static readonly Lazy<string> PerLot = new(() => Run(null));
+
+    private static string Run(string? costingMethod)
+    {
+        var (console, output) = (Console.Out, new StringWriter());
+        Environment.SetEnvironmentVariable("Settings__GeneralLedger.InventoryCostingMethod", costingMethod);
+        Console.SetOut(output);
+        typeof(InventoryExampleModule).Assembly.EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });
+        Console.SetOut(console);
+        Environment.SetEnvironmentVariable("Settings__GeneralLedger.InventoryCostingMethod", null);
+        return output.ToString();
+    }
+
+    // The step prints as many lines as given, among them every expected one.
+    private static void AssertStep(string output, string step, int count, params string[] expected)
+    {
+        var lines = output.Split("-- ").Single(s => s.StartsWith(step)).Split('\n', StringSplitOptions.TrimEntries)[1..^1];
+        Assert.Equal(count, lines.Length);
+        Assert.Subset(lines.ToHashSet(), expected.ToHashSet());
+    }
+
     [Fact]
-    public async Task Stores_and_loads_the_other_sets_with_their_owned_rows()
+    public void Decrement_takes_the_branch_BOM_from_the_earliest_lots_once() => AssertStep(PerLot.Value, "DecrementAsync twice", 8,
+        "event consumed 23.5: 22 in category, 1.5", "lot G-LATE 2", "U1 Out Gauze 5 @2 lot G-EARLY auto Active");
+
+    [Fact]
+    public void Decrement_costs_at_the_weighted_average_when_the_setting_says_so() =>
+        AssertStep(Run("WeightedAverage"), "DecrementAsync twice", 8, "event consumed 25.5: 24 in category, 1.5");
+
+    [Fact]
+    public void Decrement_again_after_a_reversal_and_from_the_no_branch_BOM_with_a_shortfall() =>
+        AssertStep(PerLot.Value, "DecrementAsync for U1 again", 11, "event consumed 6: 6 in category", "U3 Out Gauze 1 @3 lot - auto Active");
+
+    [Fact]
+    public void Manual_issue_adds_duplicate_lines_and_is_all_or_nothing() => AssertStep(PerLot.Value, "IssueForOrderServiceAsync", 8,
+        "Blocked", "InsufficientStock, short 50, has 0", "lot S-1 1", "U2 Out Gauze 2 @4 lot G-LATE manual Active");
+
+    [Fact]
+    public void Manual_reversal_reverses_one_live_manual_movement_only() =>
+        AssertStep(PerLot.Value, "ReverseManualMovementAsync", 7, "True", "False", "lot S-1 2");
+
+    [Fact]
+    public void Reverse_by_order_service_returns_the_lots_once() =>
+        AssertStep(PerLot.Value, "ReverseByOrderServiceAsync", 10, "event reversed 23.5: 22 in category, 1.5", "lot G-EARLY 5");
+
+    [Fact]
+    public void Reverse_by_order_reverses_the_live_auto_movements_of_every_unit() => AssertStep(PerLot.Value, "ReverseByOrderAsync", 15,
+        "event order reversed 29.5: 28 in category, 1.5", "lot G-OTHER 1", "U3 Out Gauze 1 @3 lot - auto Reversed");
+
+    [Fact]
+    public void Lock_needs_a_transaction() => AssertStep(PerLot.Value, "LockBranchAsync", 2, "locked", "InvalidOperationException");
+
+    [Fact]
+    public async Task Stores_and_loads_the_sets_the_example_does_not_write_with_their_owned_rows()
     {
         using var app = await InventoryExampleModule.StartAsync();
         var now = new DateTime(2026, 12, 1, 8, 0, 0);
@@ -33,7 +85,6 @@ public class ModuleTests
         {
             new BranchStockEntity(Guid.NewGuid()) { BranchId = Guid.NewGuid(), BranchName = "North" },
             new BranchConsumableEntity(Guid.NewGuid()) { BranchId = Guid.NewGuid(), ConsumableId = Guid.NewGuid() },
-            new OpeningStockLoadEntity(Guid.NewGuid()) { BranchId = Guid.NewGuid(), Status = 1, SourceFileName = "opening.csv" },
             new SupplierEntity(Guid.NewGuid()) { Name = "S", WhtPercent = 7.5m, PreferredPaymentMethod = PaymentMethod.Cheque,
                 Attachments = { new SupplierAttachedFileValueObject { FileId = Guid.NewGuid(), FileName = "terms.pdf" } } },
             new PurchaseOrderEntity(Guid.NewGuid())
@@ -59,10 +110,10 @@ public class ModuleTests
     public async Task Filtered_unique_indexes_refuse_a_second_open_load_or_live_supplier_code()
     {
         using var app = await InventoryExampleModule.StartAsync();
-        Task Insert(object row) => InventoryExampleModule.InsertAsync(app.ServiceProvider, row);
+        Task Insert(params object[] rows) => InventoryExampleModule.InsertAsync(app.ServiceProvider, rows);
         var branch = Guid.NewGuid();
         OpeningStockLoadEntity Load(int status = 0, bool deleted = false) => new(Guid.NewGuid()) { BranchId = branch, Status = status, IsDeleted = deleted };
-        await InventoryExampleModule.InsertAsync(app.ServiceProvider, Load(), Load(status: 1), Load(deleted: true));
+        await Insert(Load(), Load(status: 1), Load(deleted: true));
         await Assert.ThrowsAnyAsync<DbUpdateException>(() => Insert(Load()));
 
         // One code in a tenant and for the host: each scope refuses its own second live row only.
@@ -70,23 +121,18 @@ public class ModuleTests
         foreach (var tenant in new Guid?[] { Guid.NewGuid(), null })
         {
             SupplierEntity Supplier(bool deleted = false) => new(Guid.NewGuid()) { TenantId = tenant, Code = code, Name = "S", IsDeleted = deleted };
-            await InventoryExampleModule.InsertAsync(app.ServiceProvider, Supplier(), Supplier(deleted: true));
+            await Insert(Supplier(), Supplier(deleted: true));
             await Assert.ThrowsAnyAsync<DbUpdateException>(() => Insert(Supplier()));
         }
     }
 
     [Fact]
-    public async Task Lock_throws_without_a_transaction_and_serializes_two_on_one_branch()
+    public async Task Lock_holds_a_second_transaction_on_the_branch_until_the_first_ends()
     {
         using var app = await InventoryExampleModule.StartAsync();
         var branchLock = app.ServiceProvider.GetRequiredService<IOpeningStockBranchLock>();
         var uows = app.ServiceProvider.GetRequiredService<IUnitOfWorkManager>();
         var branch = Guid.NewGuid();
-        using (uows.Begin(new AbpUnitOfWorkOptions(isTransactional: false), requiresNew: true))
-        {
-            await Assert.ThrowsAsync<InvalidOperationException>(() => branchLock.LockBranchAsync(branch));
-        }
-
         using var first = uows.Begin(new AbpUnitOfWorkOptions(isTransactional: true), requiresNew: true);
         await branchLock.LockBranchAsync(branch);
         var second = Task.Run(async () =>
