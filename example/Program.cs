@@ -1,23 +1,21 @@
 /*
- * Plays the host program: starts the inventory module on Autofac, creates the schema, and runs
- * every job. After each step it prints what came back, the events received, and the movements and
- * lots the step added or changed.
+ * Plays the host program: starts the inventory module on Autofac, creates the schema, runs every
+ * job, and prints after each step what came back, the events, and the rows it added or changed.
  */
 using Melteria.Inventory.ConsumableCategories;
 using Melteria.Inventory.Consumables;
 using Melteria.Inventory.Consumption;
 using Melteria.Inventory.DistributedEvents;
+using Melteria.Inventory.EntityFrameworkCore;
 using Melteria.Inventory.OpeningStock;
 using Melteria.Inventory.ServiceBoms;
 using Melteria.Inventory.StockLots;
 using Melteria.Inventory.StockMovements;
-using System.Linq.Expressions;
-using Melteria.Inventory.EntityFrameworkCore;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Volo.Abp;
 using Volo.Abp.Autofac;
 using Volo.Abp.DependencyInjection;
+using Volo.Abp.Domain.Repositories;
 using Volo.Abp.EntityFrameworkCore;
 using Volo.Abp.EventBus.Distributed;
 using Volo.Abp.Modularity;
@@ -26,6 +24,8 @@ using Volo.Abp.Uow;
 using var app = await InventoryExampleModule.StartAsync();
 var services = app.ServiceProvider;
 var consumption = services.GetRequiredService<IStockConsumptionService>();
+var movementRepository = services.GetRequiredService<IRepository<StockMovementEntity, Guid>>();
+var lotRepository = services.GetRequiredService<IRepository<StockLotEntity, Guid>>();
 Guid branch = Guid.NewGuid(), otherBranch = Guid.NewGuid(), service = Guid.NewGuid(), order = Guid.NewGuid();
 Guid unit1 = Guid.NewGuid(), unit2 = Guid.NewGuid(), unit3 = Guid.NewGuid();
 var units = new Dictionary<Guid, string> { [unit1] = "U1", [unit2] = "U2", [unit3] = "U3" };
@@ -52,8 +52,8 @@ async Task StepAsync(string step, params Func<Task>[] calls)
     {
         await call();
     }
-    var movements = await InventoryExampleModule.ListAsync<StockMovementEntity>(services, m => m.OrderId == order);
-    var lots = await InventoryExampleModule.ListAsync<StockLotEntity>(services, l => l.BranchId == branch || l.BranchId == otherBranch);
+    var movements = await movementRepository.GetListAsync(m => m.OrderId == order);
+    var lots = await lotRepository.GetListAsync(l => l.BranchId == branch || l.BranchId == otherBranch);
     var rows = lots.Select(l => (l.Id, Line: $"lot {l.LotNumber} {l.OnHandQuantity:0.##}")).Concat(movements.Select(m => (m.Id,
         Line: $"{units[m.OrderServiceId!.Value]} {m.Type} {(m.ConsumableId == gauze.Id ? "Gauze" : "Saline")} {m.Qty:0.##} @{m.UnitCost:0.##} " +
               $"lot {lots.FirstOrDefault(l => l.Id == m.LotId)?.LotNumber ?? "-"} {(m.IsAutoDecrement ? "auto" : "manual")} {m.Status}")));
@@ -71,7 +71,7 @@ Func<Task> Issue(bool allowed, params (ConsumableEntity C, decimal Qty)[] lines)
 };
 Func<Task> ReverseManual(Guid unit, Guid consumableId) => async () =>
 {
-    var movement = (await InventoryExampleModule.ListAsync<StockMovementEntity>(services, m => m.OrderServiceId == unit)).First(m => m.ConsumableId == consumableId);
+    var movement = (await movementRepository.GetListAsync(m => m.OrderServiceId == unit)).First(m => m.ConsumableId == consumableId);
     Console.WriteLine($"  {await consumption.ReverseManualMovementAsync(unit, movement.Id)}");
 };
 Func<Task> Decrement(Guid unit, Guid atBranch) => () => consumption.DecrementAsync(unit, order, service, atBranch);
@@ -93,8 +93,8 @@ Func<Task> Lock(bool transactional) => async () =>
 };
 
 await StepAsync("DecrementAsync twice for U1", Decrement(unit1, branch), Decrement(unit1, branch));
-await StepAsync("IssueForOrderServiceAsync for U2: Gauze 1 + 1, Saline 1; the same blocked; Gauze 50, Saline 1",
-    Issue(true, (gauze, 1), (gauze, 1), (saline, 1)), Issue(false, (gauze, 1), (gauze, 1), (saline, 1)), Issue(true, (gauze, 50), (saline, 1)));
+await StepAsync("IssueForOrderServiceAsync for U2: Gauze 1 + 1, Saline 1; Gauze 1 blocked; Gauze 50, Saline 1",
+    Issue(true, (gauze, 1), (gauze, 1), (saline, 1)), Issue(false, (gauze, 1)), Issue(true, (gauze, 50), (saline, 1)));
 await StepAsync("ReverseManualMovementAsync: U2's Saline twice, then an auto movement of U1",
     ReverseManual(unit2, saline.Id), ReverseManual(unit2, saline.Id), ReverseManual(unit1, saline.Id));
 await StepAsync("ReverseByOrderServiceAsync twice for U1",
@@ -120,14 +120,6 @@ public class InventoryExampleModule : AbpModule
 
     public static Task InsertAsync(IServiceProvider services, params object[] rows) =>
         InUnitOfWorkAsync(services, db => db.AddRangeAsync(rows));
-
-    public static async Task<List<T>> ListAsync<T>(IServiceProvider services, Expression<Func<T, bool>> filter)
-        where T : class
-    {
-        var rows = new List<T>();
-        await InUnitOfWorkAsync(services, async db => rows = await db.Set<T>().AsNoTracking().Where(filter).ToListAsync());
-        return rows;
-    }
 
     public static async Task InUnitOfWorkAsync(IServiceProvider services, Func<InventoryDbContext, Task> action)
     {

@@ -7,5 +7,5 @@ public static class InventoryDbProperties
 {
     public static string DbTablePrefix { get; set; } = "Inventory";
 
-    public static string? DbSchema { get; set; } = null;
+    public static string? DbSchema { get; set; }
 }

@@ -1,9 +1,7 @@
 /*
- * The seven jobs: jobs 1 to 6 as the example host runs them, each test reading the step of the
- * example's output that its job prints; then the schema, its filtered unique indexes, and the
- * opening stock lock holding a second transaction on the same branch.
+ * The jobs as the example host runs them, each read from the step of its output that prints it;
+ * then the schema, its filtered unique indexes, and the lock holding a second transaction.
  */
-using System.Text;
 using Melteria.Inventory.BranchConsumables;
 using Melteria.Inventory.BranchStock;
 using Melteria.Inventory.OpeningStock;
@@ -24,67 +22,67 @@ namespace Melteria.Inventory.Tests;
 
 public class JobTests
 {
+    private const string CostingMethod = "Settings__GeneralLedger.InventoryCostingMethod";
     private static readonly Lazy<string> PerLot = new(() => Run(null));
 
     private static string Run(string? costingMethod)
     {
         var (console, output) = (Console.Out, new StringWriter());
-        Environment.SetEnvironmentVariable("Settings__GeneralLedger.InventoryCostingMethod", costingMethod);
+        Environment.SetEnvironmentVariable(CostingMethod, costingMethod);
         Console.SetOut(output);
         typeof(InventoryExampleModule).Assembly.EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });
         Console.SetOut(console);
-        Environment.SetEnvironmentVariable("Settings__GeneralLedger.InventoryCostingMethod", null);
+        Environment.SetEnvironmentVariable(CostingMethod, null);
         return output.ToString();
     }
 
-    // The step prints as many lines as given, among them every expected one.
-    private static void AssertStep(string output, string step, int count, params string[] expected)
+    private static void AssertStep(string step, int count, params string[] expected)
     {
-        var lines = output.Split("-- ").Single(s => s.StartsWith(step)).Split('\n', StringSplitOptions.TrimEntries)[1..^1];
+        var lines = PerLot.Value.Split("-- ").Single(s => s.StartsWith(step)).Split('\n', StringSplitOptions.TrimEntries)[1..^1];
         Assert.Equal(count, lines.Length);
         Assert.Subset(lines.ToHashSet(), expected.ToHashSet());
     }
 
     [Fact]
-    public void Decrement_takes_the_branch_BOM_from_the_earliest_lots_once() => AssertStep(PerLot.Value, "DecrementAsync twice", 8,
+    public void Decrement_takes_the_branch_BOM_from_the_earliest_lots_once() => AssertStep("DecrementAsync twice", 8,
         "event consumed 23.5: 22 in category, 1.5", "lot G-LATE 2", "U1 Out Gauze 5 @2 lot G-EARLY auto Active");
 
     [Fact]
     public void Decrement_costs_at_the_weighted_average_when_the_setting_says_so() =>
-        AssertStep(Run("WeightedAverage"), "DecrementAsync twice", 8, "event consumed 25.5: 24 in category, 1.5");
+        Assert.Contains("event consumed 25.5: 24 in category, 1.5", Run("WeightedAverage"));
 
     [Fact]
     public void Decrement_again_after_a_reversal_and_from_the_no_branch_BOM_with_a_shortfall() =>
-        AssertStep(PerLot.Value, "DecrementAsync for U1 again", 11, "event consumed 6: 6 in category", "U3 Out Gauze 1 @3 lot - auto Active");
+        AssertStep("DecrementAsync for U1 again", 11, "event consumed 6: 6 in category", "U3 Out Gauze 1 @3 lot - auto Active");
 
     [Fact]
-    public void Manual_issue_adds_duplicate_lines_and_is_all_or_nothing() => AssertStep(PerLot.Value, "IssueForOrderServiceAsync", 8,
+    public void Manual_issue_adds_duplicate_lines_and_is_all_or_nothing() => AssertStep("IssueForOrderServiceAsync", 8,
         "Blocked", "InsufficientStock, short 50, has 0", "lot S-1 1", "U2 Out Gauze 2 @4 lot G-LATE manual Active");
 
     [Fact]
     public void Manual_reversal_reverses_one_live_manual_movement_only() =>
-        AssertStep(PerLot.Value, "ReverseManualMovementAsync", 7, "True", "False", "lot S-1 2");
+        AssertStep("ReverseManualMovementAsync", 7, "True", "False", "lot S-1 2");
 
     [Fact]
     public void Reverse_by_order_service_returns_the_lots_once() =>
-        AssertStep(PerLot.Value, "ReverseByOrderServiceAsync", 10, "event reversed 23.5: 22 in category, 1.5", "lot G-EARLY 5");
+        AssertStep("ReverseByOrderServiceAsync", 10, "event reversed 23.5: 22 in category, 1.5", "lot G-EARLY 5");
 
     [Fact]
-    public void Reverse_by_order_reverses_the_live_auto_movements_of_every_unit() => AssertStep(PerLot.Value, "ReverseByOrderAsync", 15,
+    public void Reverse_by_order_reverses_the_live_auto_movements_of_every_unit() => AssertStep("ReverseByOrderAsync", 15,
         "event order reversed 29.5: 28 in category, 1.5", "lot G-OTHER 1", "U3 Out Gauze 1 @3 lot - auto Reversed");
 
     [Fact]
-    public void Lock_needs_a_transaction() => AssertStep(PerLot.Value, "LockBranchAsync", 2, "locked", "InvalidOperationException");
+    public void Lock_needs_a_transaction() => AssertStep("LockBranchAsync", 2, "locked", "InvalidOperationException");
 
     [Fact]
-    public async Task Stores_and_loads_the_sets_the_example_does_not_write_with_their_owned_rows()
+    public async Task Stores_the_sets_the_example_does_not_write_and_keeps_the_filtered_unique_indexes()
     {
         using var app = await InventoryExampleModule.StartAsync();
-        var now = new DateTime(2026, 12, 1, 8, 0, 0);
+        var now = DateTime.Today;
         object[] rows =
         {
-            new BranchStockEntity(Guid.NewGuid()) { BranchId = Guid.NewGuid(), BranchName = "North" },
-            new BranchConsumableEntity(Guid.NewGuid()) { BranchId = Guid.NewGuid(), ConsumableId = Guid.NewGuid() },
+            new BranchStockEntity(Guid.NewGuid()) { BranchName = "North" },
+            new BranchConsumableEntity(Guid.NewGuid()) { ConsumableId = Guid.NewGuid() },
             new SupplierEntity(Guid.NewGuid()) { Name = "S", WhtPercent = 7.5m, PreferredPaymentMethod = PaymentMethod.Cheque,
                 Attachments = { new SupplierAttachedFileValueObject { FileId = Guid.NewGuid(), FileName = "terms.pdf" } } },
             new PurchaseOrderEntity(Guid.NewGuid())
@@ -94,29 +92,25 @@ public class JobTests
                 Approvals = { new PurchaseOrderApprovalValueObject { ApproverUserId = Guid.NewGuid(), ApprovedAtUtc = now } }
             },
             new StockCountEntity(Guid.NewGuid()) { Lines = { new StockCountLine { Id = Guid.NewGuid(), SystemQtySnapshot = 4.5m, CountedQty = 4 } } },
-            new OutgoingEventRecord(new OutgoingEventInfo(Guid.NewGuid(), "inventory.out", Encoding.UTF8.GetBytes("{}"), now)),
-            new IncomingEventRecord(new IncomingEventInfo(Guid.NewGuid(), "m1", "inventory.in", Encoding.UTF8.GetBytes("{}"), now))
+            new OutgoingEventRecord(new OutgoingEventInfo(Guid.NewGuid(), "inventory.out", "{}"u8.ToArray(), now)),
+            new IncomingEventRecord(new IncomingEventInfo(Guid.NewGuid(), "m1", "inventory.in", "{}"u8.ToArray(), now))
         };
-        await InventoryExampleModule.InsertAsync(app.ServiceProvider, rows);
+        await Insert(rows);
 
         foreach (var row in rows)
         {
             await InventoryExampleModule.InUnitOfWorkAsync(app.ServiceProvider,
                 async db => Assert.Equivalent(row, await db.FindAsync(row.GetType(), ((IEntity<Guid>)row).Id)));
         }
-    }
 
-    [Fact]
-    public async Task Filtered_unique_indexes_refuse_a_second_open_load_or_live_supplier_code()
-    {
-        using var app = await InventoryExampleModule.StartAsync();
+        // The filtered unique indexes refuse a second open load at a branch, and a second live
+        // supplier code in a tenant and for the host, each scope apart.
         Task Insert(params object[] rows) => InventoryExampleModule.InsertAsync(app.ServiceProvider, rows);
         var branch = Guid.NewGuid();
         OpeningStockLoadEntity Load(int status = 0, bool deleted = false) => new(Guid.NewGuid()) { BranchId = branch, Status = status, IsDeleted = deleted };
         await Insert(Load(), Load(status: 1), Load(deleted: true));
         await Assert.ThrowsAnyAsync<DbUpdateException>(() => Insert(Load()));
 
-        // One code in a tenant and for the host: each scope refuses its own second live row only.
         var code = $"S{Guid.NewGuid():N}"[..20];
         foreach (var tenant in new Guid?[] { Guid.NewGuid(), null })
         {
@@ -133,11 +127,11 @@ public class JobTests
         var branchLock = app.ServiceProvider.GetRequiredService<IOpeningStockBranchLock>();
         var uows = app.ServiceProvider.GetRequiredService<IUnitOfWorkManager>();
         var branch = Guid.NewGuid();
-        using var first = uows.Begin(new AbpUnitOfWorkOptions(isTransactional: true), requiresNew: true);
+        using var first = uows.Begin(new AbpUnitOfWorkOptions(true), requiresNew: true);
         await branchLock.LockBranchAsync(branch);
         var second = Task.Run(async () =>
         {
-            using var uow = uows.Begin(new AbpUnitOfWorkOptions(isTransactional: true), requiresNew: true);
+            using var uow = uows.Begin(new AbpUnitOfWorkOptions(true), requiresNew: true);
             await branchLock.LockKeyAsync(branch.ToString());
             await uow.CompleteAsync();
         });

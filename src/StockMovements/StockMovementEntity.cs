@@ -25,10 +25,6 @@ public class StockMovementEntity : AggregateRoot<Guid>
     public decimal? CostValue { get; private set; }
     public Guid? ReversedByMovementId { get; private set; }
 
-    protected StockMovementEntity()
-    {
-    }
-
     public static StockMovementEntity Create(CreateStockMovementArgs args)
     {
         return new StockMovementEntity
