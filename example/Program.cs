@@ -1,6 +1,6 @@
 /*
- * Plays the host program: starts the inventory module on Autofac, creates the schema, runs every
- * job, and prints after each step what came back, the events, and the rows it added or changed.
+ * Plays the host program: runs every job and prints after each step what came back, the events,
+ * and the rows it added or changed.
  */
 using Melteria.Inventory.ConsumableCategories;
 using Melteria.Inventory.Consumables;
@@ -75,14 +75,14 @@ Func<Task> ReverseManual(Guid unit, Guid consumableId) => async () =>
     Console.WriteLine($"  {await consumption.ReverseManualMovementAsync(unit, movement.Id)}");
 };
 Func<Task> Decrement(Guid unit, Guid atBranch) => () => consumption.DecrementAsync(unit, order, service, atBranch);
-var branchLock = services.GetRequiredService<IOpeningStockBranchLock>();
 Func<Task> Lock(bool transactional) => async () =>
 {
+    var branchLock = services.GetRequiredService<IOpeningStockBranchLock>();
     using var uow = services.GetRequiredService<IUnitOfWorkManager>().Begin(new AbpUnitOfWorkOptions(transactional), requiresNew: true);
     try
     {
         await branchLock.LockBranchAsync(branch);
-        await branchLock.LockKeyAsync($"opening-stock-{branch:N}");
+        await branchLock.LockKeyAsync("opening-stock");
         Console.WriteLine("  locked");
     }
     catch (InvalidOperationException e)

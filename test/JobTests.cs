@@ -1,6 +1,5 @@
 /*
- * The jobs as the example host runs them, each read from the step of its output that prints it;
- * then the schema, its filtered unique indexes, and the lock holding a second transaction.
+ * The jobs as the example runs them, each read from its step of the output; then the schema and lock.
  */
 using Melteria.Inventory.BranchConsumables;
 using Melteria.Inventory.BranchStock;
@@ -22,17 +21,15 @@ namespace Melteria.Inventory.Tests;
 
 public class JobTests
 {
-    private const string CostingMethod = "Settings__GeneralLedger.InventoryCostingMethod";
     private static readonly Lazy<string> PerLot = new(() => Run(null));
 
     private static string Run(string? costingMethod)
     {
         var (console, output) = (Console.Out, new StringWriter());
-        Environment.SetEnvironmentVariable(CostingMethod, costingMethod);
+        Environment.SetEnvironmentVariable("Settings__GeneralLedger.InventoryCostingMethod", costingMethod);
         Console.SetOut(output);
-        typeof(InventoryExampleModule).Assembly.EntryPoint!.Invoke(null, new object[] { Array.Empty<string>() });
+        typeof(InventoryExampleModule).Assembly.EntryPoint!.Invoke(null, [Array.Empty<string>()]);
         Console.SetOut(console);
-        Environment.SetEnvironmentVariable(CostingMethod, null);
         return output.ToString();
     }
 
@@ -83,17 +80,17 @@ public class JobTests
         {
             new BranchStockEntity(Guid.NewGuid()) { BranchName = "North" },
             new BranchConsumableEntity(Guid.NewGuid()) { ConsumableId = Guid.NewGuid() },
-            new SupplierEntity(Guid.NewGuid()) { Name = "S", WhtPercent = 7.5m, PreferredPaymentMethod = PaymentMethod.Cheque,
-                Attachments = { new SupplierAttachedFileValueObject { FileId = Guid.NewGuid(), FileName = "terms.pdf" } } },
+            new SupplierEntity(Guid.NewGuid()) { WhtPercent = 7.5m, PreferredPaymentMethod = PaymentMethod.Cheque,
+                Attachments = { new SupplierAttachedFileValueObject { FileName = "terms.pdf" } } },
             new PurchaseOrderEntity(Guid.NewGuid())
             {
                 Lines = { new PurchaseOrderLine { Id = Guid.NewGuid(), OrderedQty = 10, UnitCost = 1.2m } },
-                Attachments = { new PurchaseOrderAttachedFileValueObject { FileId = Guid.NewGuid(), FileName = "po.pdf" } },
-                Approvals = { new PurchaseOrderApprovalValueObject { ApproverUserId = Guid.NewGuid(), ApprovedAtUtc = now } }
+                Attachments = { new PurchaseOrderAttachedFileValueObject { FileName = "po.pdf" } },
+                Approvals = { new PurchaseOrderApprovalValueObject { ApprovedAtUtc = now } }
             },
             new StockCountEntity(Guid.NewGuid()) { Lines = { new StockCountLine { Id = Guid.NewGuid(), SystemQtySnapshot = 4.5m, CountedQty = 4 } } },
-            new OutgoingEventRecord(new OutgoingEventInfo(Guid.NewGuid(), "inventory.out", "{}"u8.ToArray(), now)),
-            new IncomingEventRecord(new IncomingEventInfo(Guid.NewGuid(), "m1", "inventory.in", "{}"u8.ToArray(), now))
+            new OutgoingEventRecord(new OutgoingEventInfo(Guid.NewGuid(), "out", "{}"u8.ToArray(), now)),
+            new IncomingEventRecord(new IncomingEventInfo(Guid.NewGuid(), "m1", "in", "{}"u8.ToArray(), now))
         };
         await Insert(rows);
 
@@ -103,8 +100,7 @@ public class JobTests
                 async db => Assert.Equivalent(row, await db.FindAsync(row.GetType(), ((IEntity<Guid>)row).Id)));
         }
 
-        // The filtered unique indexes refuse a second open load at a branch, and a second live
-        // supplier code in a tenant and for the host, each scope apart.
+        // One open load a branch, and one live supplier code in a tenant and for the host apart.
         Task Insert(params object[] rows) => InventoryExampleModule.InsertAsync(app.ServiceProvider, rows);
         var branch = Guid.NewGuid();
         OpeningStockLoadEntity Load(int status = 0, bool deleted = false) => new(Guid.NewGuid()) { BranchId = branch, Status = status, IsDeleted = deleted };

@@ -6,27 +6,25 @@ using System.Collections.Generic;
 
 namespace Melteria.Inventory.DistributedEvents;
 
-public class StockConsumedEto
+public abstract class StockConsumptionEtoBase
 {
     public Guid? TenantId { get; set; }
-    public Guid OrderServiceId { get; set; }
     public Guid OrderId { get; set; }
     public Guid BranchId { get; set; }
     public decimal CogsAmount { get; set; }
     public List<InventoryGlLineEto> Lines { get; set; } = new();
     public string ReferenceId { get; set; } = string.Empty;
+}
+
+public class StockConsumedEto : StockConsumptionEtoBase
+{
+    public Guid OrderServiceId { get; set; }
     public DateTime ConsumptionDate { get; set; }
 }
 
-public class StockConsumptionReversedEto
+public class StockConsumptionReversedEto : StockConsumptionEtoBase
 {
-    public Guid? TenantId { get; set; }
     public Guid? OrderServiceId { get; set; }
-    public Guid OrderId { get; set; }
-    public Guid BranchId { get; set; }
-    public decimal CogsAmount { get; set; }
-    public List<InventoryGlLineEto> Lines { get; set; } = new();
-    public string ReferenceId { get; set; } = string.Empty;
     public string? OriginalReferenceId { get; set; }
     public DateTime ReversalDate { get; set; }
 }
