@@ -128,7 +128,7 @@ public class JobTests
         var second = Task.Run(async () =>
         {
             using var uow = uows.Begin(new AbpUnitOfWorkOptions(true), requiresNew: true);
-            await branchLock.LockKeyAsync(branch.ToString());
+            await branchLock.LockBranchAsync(branch);
             await uow.CompleteAsync();
         });
         await Task.Delay(500);
