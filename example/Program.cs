@@ -55,7 +55,7 @@ async Task StepAsync(string step, params Func<Task>[] calls)
     var movements = await movementRepository.GetListAsync(m => m.OrderId == order);
     var lots = await lotRepository.GetListAsync(l => l.BranchId == branch || l.BranchId == otherBranch);
     var rows = lots.Select(l => (l.Id, Line: $"lot {l.LotNumber} {l.OnHandQuantity:0.##}")).Concat(movements.Select(m => (m.Id,
-        Line: $"{units[m.OrderServiceId!.Value]} {m.Type} {(m.ConsumableId == gauze.Id ? "Gauze" : "Saline")} {m.Qty:0.##} @{m.UnitCost:0.##} " +
+        Line: $"{units[m.OrderServiceId!.Value]} {m.Type} {(m.ConsumableId == gauze.Id ? gauze : saline).Name} {m.Qty:0.##} @{m.UnitCost:0.##} " +
               $"lot {lots.FirstOrDefault(l => l.Id == m.LotId)?.LotNumber ?? "-"} {(m.IsAutoDecrement ? "auto" : "manual")} {m.Status}")));
     foreach (var (id, line) in rows.Where(r => shown.GetValueOrDefault(r.Id) != r.Line).OrderBy(r => r.Line))
     {
