@@ -1,5 +1,5 @@
 /*
- * The jobs as the example runs them, each read from its step of the output; then the schema and lock.
+ * The jobs as the example runs them, read from its steps; then the schema and lock.
  */
 using Melteria.Inventory.BranchConsumables;
 using Melteria.Inventory.BranchStock;
@@ -100,7 +100,7 @@ public class JobTests
                 async db => Assert.Equivalent(row, await db.FindAsync(row.GetType(), ((IEntity<Guid>)row).Id)));
         }
 
-        // One open load a branch, and one live supplier code in a tenant and for the host apart.
+        // One open load a branch; one live supplier code per tenant and for the host.
         Task Insert(params object[] rows) => InventoryExampleModule.InsertAsync(app.ServiceProvider, rows);
         var branch = Guid.NewGuid();
         OpeningStockLoadEntity Load(int status = 0, bool deleted = false) => new(Guid.NewGuid()) { BranchId = branch, Status = status, IsDeleted = deleted };

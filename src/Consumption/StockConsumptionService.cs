@@ -1,7 +1,7 @@
 /*
  * Records and reverses stock movements for units of service through an EF Core context on
- * PostgreSQL. Every public method opens its own transactional unit of work and takes a
- * transaction-scoped advisory lock on the order-service or order id. It completes that unit of
+ * PostgreSQL. Every public method opens its own transactional unit of work and takes
+ * transaction-scoped advisory locks on the order-service or order ids. It completes that unit of
  * work only on its success path. Decrements and manual issues both go through ConsumeFefoAsync,
  * which walks lots earliest-expiry first and lowers on-hand quantities with conditional SQL
  * updates, then adds Out movements and publishes a consumption event. Reversals mark Out movements
@@ -198,7 +198,7 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
             BranchId = branchId,
             CogsAmount = cogsAmount,
             Lines = consumptionLines,
-            ReferenceId = $"INV-CONS-{movements[0].Id:N}",
+            ReferenceId = $"INV-CONS-{movements.Min(m => m.Id):N}",
             ConsumptionDate = _clock.Now
         });
     }
@@ -229,7 +229,7 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
             orderServiceId,
             orderId: actives[0].OrderId ?? Guid.Empty,
             referenceId: $"INV-CONS-REV-{actives[0].Id:N}",
-            originalReferenceId: $"INV-CONS-{actives[0].Id:N}");
+            originalReferenceId: $"INV-CONS-{actives.Min(m => m.Id):N}");
         await uow.CompleteAsync();
     }
 
@@ -237,9 +237,15 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
     {
         using var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(isTransactional: true), requiresNew: true);
         var db = await _movementRepository.GetDbContextAsync();
-        // This path locks on the order id, not on any order-service id, and it matches movements
-        // by OrderId across all of the order's units of service.
+        // This path locks on the order id, then on its auto movements' order-service ids,
+        // and it matches movements by OrderId across all of the order's units of service.
         await AdvisoryLockAsync(db, orderId);
+        foreach (var orderServiceId in await db.Set<StockMovementEntity>()
+            .Where(m => m.OrderId == orderId && m.IsAutoDecrement)
+            .Select(m => m.OrderServiceId!.Value).Distinct().ToListAsync())
+        {
+            await AdvisoryLockAsync(db, orderServiceId);
+        }
 
         // Aggregate reversal: revoking the Order voids every per-service decrement
         // it produced, without enumerating its OrderServices (keeps the interface
