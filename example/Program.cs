@@ -1,6 +1,5 @@
 /*
- * Plays the host program: runs every job and prints after each step what came back, the events,
- * and the rows it added or changed.
+ * Plays the host program: runs every job and prints what each step returns, publishes and changes.
  */
 using Melteria.Inventory.ConsumableCategories;
 using Melteria.Inventory.Consumables;
@@ -105,7 +104,7 @@ await StepAsync("LockBranchAsync and LockKeyAsync in a transaction, then without
 
 await app.ShutdownAsync();
 
-// The host module; its helpers write or read rows in a unit of work of their own.
+// The host module.
 [DependsOn(typeof(InventoryEntityFrameworkCoreModule), typeof(AbpAutofacModule))]
 public class InventoryExampleModule : AbpModule
 {
@@ -129,7 +128,7 @@ public class InventoryExampleModule : AbpModule
     }
 }
 
-// The host's distributed event handler: prints each event's amount and its lines' amounts.
+// The host's event handler: prints each event's amounts.
 public class StockEventPrinter :
     IDistributedEventHandler<StockConsumedEto>, IDistributedEventHandler<StockConsumptionReversedEto>, ITransientDependency
 {
