@@ -17,7 +17,7 @@ internal class BranchStockEntityConfiguration : IEntityTypeConfiguration<BranchS
 
         builder.HasKey(x => x.Id);
 
-        // Configure BranchName as an mapped property (string(Max 256))
+        // Configure BranchName as a mapped property (string(Max 256))
         builder.Property(x => x.BranchName)
             .HasMaxLength(256);
 

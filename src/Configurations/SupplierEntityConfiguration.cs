@@ -54,7 +54,7 @@ internal class SupplierEntityConfiguration : IEntityTypeConfiguration<SupplierEn
         // Tenant-scoped uniqueness, NULL-Code-tolerant. PG NULL != NULL
         // lets multiple legacy NULL-Code rows coexist. Soft-delete filter:
         // a deleted supplier frees its Code so the operator can create a
-        // new supplier with the same setting.
+        // new supplier with the same Code.
         builder.HasIndex(x => new { x.TenantId, x.Code })
             .IsUnique()
             .HasFilter("\"Code\" IS NOT NULL AND \"IsDeleted\" = false");

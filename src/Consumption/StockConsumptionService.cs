@@ -74,11 +74,11 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
         using var uow = _unitOfWorkManager.Begin(new AbpUnitOfWorkOptions(isTransactional: true), requiresNew: true);
         var db = await _movementRepository.GetDbContextAsync();
 
-        // Serialize concurrent decrements for the same unit of service (I-11):
+        // Serialize concurrent decrements for the same unit of service:
         // the idempotency check and the lot decrement must run under one lock.
         await AdvisoryLockAsync(db, orderServiceId);
 
-        // Idempotency (10.3.3): at most one live auto-decrement per unit of service.
+        // Idempotency: at most one live auto-decrement per unit of service.
         var alreadyDecremented = await db.Set<StockMovementEntity>()
             .AnyAsync(m => m.OrderServiceId == orderServiceId
                            && m.IsAutoDecrement
@@ -100,7 +100,7 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
             .FirstOrDefaultAsync(b => b.ServiceId == serviceId && b.BranchId == null);
         if (bom == null || bom.Lines.Count == 0)
         {
-            return; // no BOM -> nothing to decrement (10.3.3)
+            return; // no BOM -> nothing to decrement
         }
 
         // The costing method is read once for the whole run; under Weighted-Average
@@ -307,13 +307,13 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
     /// lines without an amount are dropped.
     /// </summary>
     private async Task<List<InventoryGlLineEto>> BuildLinesAsync(
-        Microsoft.EntityFrameworkCore.DbContext db,
+        DbContext db,
         List<StockMovementEntity> movements)
     {
         // Category ids are loaded in one query for the distinct consumables; a consumable missing
         // from that table yields a line with a null CategoryId.
         var consumableIds = movements.Select(m => m.ConsumableId).Distinct().ToList();
-        var categories = await db.Set<Consumables.ConsumableEntity>()
+        var categories = await db.Set<ConsumableEntity>()
             .Where(c => consumableIds.Contains(c.Id))
             .Select(c => new { c.Id, c.CategoryId })
             .ToListAsync();
@@ -538,7 +538,7 @@ public class StockConsumptionService : IStockConsumptionService, ITransientDepen
     /// </summary>
     private static async Task AdvisoryLockAsync(DbContext db, Guid key)
     {
-        // Transaction-scoped advisory lock keyed by a stable 64-bit hash of the GUID (I-11).
+        // Transaction-scoped advisory lock keyed by a stable 64-bit hash of the GUID.
         await db.Database.ExecuteSqlRawAsync(
             "SELECT pg_advisory_xact_lock(hashtextextended({0}, 0))", key.ToString());
     }
